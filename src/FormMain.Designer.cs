@@ -967,7 +967,7 @@ namespace ParkApp_demo
 			}
 			catch { }
 			decimal amount_to_pay = p == null ? sbt : decimal.Parse(p.Value.ToString("0.00"));
-			string dev_seri_numb = null;
+			string dev_seri_numb = ser_num;
 			DateTime dt = DateTime.Now;
 			int ret = -1;
 
