@@ -124,6 +124,8 @@ namespace ParkApp_demo
 			try
 			{
 				Thread.Sleep(500);
+				bank.KeyExpired -= get_bank_comm_keys;
+				bank.RemoveDockingAllowed -= remove_docking_allowed;
 				bank.KeyExpired += get_bank_comm_keys;
 				bank.RemoveDockingAllowed += remove_docking_allowed;
 				this.gmp3_couple();
@@ -133,10 +135,12 @@ namespace ParkApp_demo
 				fp.GMP3 = true;
 				fp.GMP3_Force = true;
 			}
-			finally
+			catch
 			{
-				this.gl_status = true;
+				this.gl_status = false;
+				throw;
 			}
+			this.gl_status = true;
 			//
 			try
 			{
@@ -332,7 +336,7 @@ namespace ParkApp_demo
 			try
 			{
 				fp.TOpenReceipt(Tremol.FP.SaleType.Sales, false, p_spool, null, p_unique_number);
-				UNums.Remove(unq_rcp_num);
+				UNums.Remove(p_unique_number);
 			}
 			catch (Tremol.FPException fiscExc)
 			{
@@ -931,7 +935,10 @@ namespace ParkApp_demo
 			{
 				throw new Exception(exc.GetBaseException() + ";" + exc.Message);
 			}
-			bank.TimerBankEnabled = true;
+			finally
+			{
+				bank.TimerBankEnabled = true;
+			}
 			return res;
 		}
 
@@ -991,6 +998,7 @@ namespace ParkApp_demo
 				}
 				catch (Tremol.FPException)
 				{
+					throw;
 				}
 				if (fp.TSubtotal(false, 0) == 0)
 				{
@@ -1048,12 +1056,36 @@ namespace ParkApp_demo
 		public  void PID_Exit()
 		{
 			ecr_is_connected = false;
-			if (fp != null)
+			try
 			{
+				if (fp != null)
+				{
+					try
+					{
+						fp.SendMsg("exit");
+						fp.Dispose();
+					}
+					catch (Tremol.FPException fiscExc)
+					{
+						throw new Exception(fiscExc.ErrorCode + ";" + fiscExc.Message);
+					}
+					catch (Exception exc)
+					{
+						throw new Exception(exc.GetBaseException() + ";" + exc.Message);
+					}
+				}
+			}
+			finally
+			{
+				if(timerBank!=null)
+				{
+					timerBank.Enabled = false;
+					timerBank.Dispose();
+				}
 				try
 				{
-					fp.SendMsg("exit");
-					fp.Dispose();
+					tctServ.Stop();
+					System.Threading.Thread.Sleep(100);
 				}
 				catch (Tremol.FPException fiscExc)
 				{
@@ -1064,25 +1096,6 @@ namespace ParkApp_demo
 					throw new Exception(exc.GetBaseException() + ";" + exc.Message);
 				}
 			}
-			if(timerBank!=null)
-			{
-				timerBank.Enabled = false;
-				timerBank.Dispose();
-			}
-			try
-			{
-				tctServ.Stop();
-				System.Threading.Thread.Sleep(100);
-			}
-			catch (Tremol.FPException fiscExc)
-			{
-				throw new Exception(fiscExc.ErrorCode + ";" + fiscExc.Message);
-			}
-			catch (Exception exc)
-			{
-				throw new Exception(exc.GetBaseException() + ";" + exc.Message);
-			}
-			
 		}
 
 		//==================================================================

@@ -69,7 +69,6 @@ namespace Tests
 
 		public void Dispose()
 		{
-			if (Clients.Count == 0) Connect();
 			try
 			{
 				if (Form.PID_Get_Receipt_Open()) Form.PID_Cancel_Receipt();

@@ -114,7 +114,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void A_bank_payment_declined_then_with_expired_keys_then_approved()
+		public void A_bank_payment_declined_then_with_expired_keys_then_approved_then_refused_by_the_printer()
 		{
 			using (Ecr ecr = new Ecr().Connect())
 			{
@@ -140,6 +140,12 @@ namespace Tests
 				{
 					Assert.True(ecr.Saw(line), line);
 				}
+				Sell(form, 10);
+				Serv.TCP_Serial port = FormMain.fp.port;
+				FormMain.fp.port = null;
+				answers.Enqueue("0");
+				Assert.StartsWith("1;", Error(() => form.PID_BankPay(4)));
+				FormMain.fp.port = port;
 			}
 		}
 
