@@ -14,7 +14,7 @@ namespace ParkApp_demo
 		private delegate void VoidDlg();
 
 
-		private Serv.FPTcpServ tctServ;
+		private Serv.FPTcpServ tcpServ;
 		private bool ecr_is_connected = false;
 		private string unq_rcp_num;
 		private System.Timers.Timer timerBank;
@@ -35,7 +35,7 @@ namespace ParkApp_demo
 				nums.Clear();
 			}
 
-			internal static bool IsEmty()
+			internal static bool IsEmpty()
 			{
 				return nums.Count == 0;
 			}
@@ -80,10 +80,10 @@ namespace ParkApp_demo
 			//------------------------------
 			try
 			{
-				tctServ = new Serv.FPTcpServ();
+				tcpServ = new Serv.FPTcpServ();
 				int port = 59000;
-				tctServ.Start(port);
-				tctServ.Connected += ecr_connected;
+				tcpServ.Start(port);
+				tcpServ.Connected += ecr_connected;
 			} catch (Exception ex) {
 				Err(ex);
 			}
@@ -165,7 +165,7 @@ namespace ParkApp_demo
 
 		private void get_bank_comm_keys()
 		{
-			bool checked_mf_status = fp.GMP3_Force;
+			bool saved_gmp3_force = fp.GMP3_Force;
 			try
 			{
 				fp.GMP3_Force = true;
@@ -182,14 +182,14 @@ namespace ParkApp_demo
 			}
 			finally
 			{
-				fp.GMP3_Force = checked_mf_status;
+				fp.GMP3_Force = saved_gmp3_force;
 
 			}
 		}
 
 		private void gmp3_couple()
 		{
-			bool checked_mf_status = fp.GMP3_Force;
+			bool saved_gmp3_force = fp.GMP3_Force;
 			try
 			{
 				fp.GMP3_Force = false;
@@ -209,7 +209,7 @@ namespace ParkApp_demo
 			}
 			finally
 			{
-				fp.GMP3_Force = checked_mf_status;
+				fp.GMP3_Force = saved_gmp3_force;
 			}
 		}
 
@@ -309,10 +309,10 @@ namespace ParkApp_demo
 		public string PID_Get_Current_ZReport_Info()
 		{
 			this.timerBankReset();
-			Tremol.FP.ZRepData eiRepLR = null;
+			Tremol.FP.ZRepData zrep_data = null;
 			try
 			{
-				eiRepLR = new Tremol.FP.ZRepData(fp);
+				zrep_data = new Tremol.FP.ZRepData(fp);
 			}
 			catch (Tremol.FPException fiscExc)
 			{
@@ -322,9 +322,9 @@ namespace ParkApp_demo
 			{
 				throw new Exception(exc.GetBaseException() + ";" + exc.Message);
 			}
-			if (eiRepLR != null)
+			if (zrep_data != null)
 			{
-				return eiRepLR.ToString();
+				return zrep_data.ToString();
 			}
 			return "";
 		}
@@ -870,14 +870,14 @@ namespace ParkApp_demo
 			this.timerBankReset();
 			try
 			{
-				Tremol.FP.Status statusByte = fp.GetStatus();
-				if (statusByte.OpenFiscalReceipt)
+				Tremol.FP.Status status = fp.GetStatus();
+				if (status.OpenFiscalReceipt)
 				{
 					return true;
 				}
 				else
 				{
-					if (statusByte.OpenNonFiscalReceipt)
+					if (status.OpenNonFiscalReceipt)
 					{
 						return true;
 					}
@@ -943,15 +943,15 @@ namespace ParkApp_demo
 		}
 
 
-		bool fb_bank_pay(decimal? p)
+		bool fb_bank_pay(decimal? p_amount)
 		{
 			
-			if (p != null && p == 0) return false;
+			if (p_amount != null && p_amount == 0) return false;
 			decimal sbt = (decimal)fp.TSubtotal(false, 0);
 			if (sbt <= 0) return false;
-			if (p != null && p > sbt)
+			if (p_amount != null && p_amount > sbt)
 			{
-				p = sbt;
+				p_amount = sbt;
 			}
 			uint rnum_next = 0, zrep_next = 0, EJnum = 0;
 			if (String.IsNullOrEmpty(ser_num))
@@ -973,7 +973,7 @@ namespace ParkApp_demo
 
 			}
 			catch { }
-			decimal amount_to_pay = p == null ? sbt : decimal.Parse(p.Value.ToString("0.00"));
+			decimal amount_to_pay = p_amount == null ? sbt : decimal.Parse(p_amount.Value.ToString("0.00"));
 			string dev_seri_numb = ser_num;
 			DateTime dt = DateTime.Now;
 			int ret = -1;
@@ -1084,7 +1084,7 @@ namespace ParkApp_demo
 				}
 				try
 				{
-					tctServ.Stop();
+					tcpServ.Stop();
 					System.Threading.Thread.Sleep(100);
 				}
 				catch (Tremol.FPException fiscExc)
@@ -1222,7 +1222,7 @@ namespace ParkApp_demo
 		{
 			return text.PadLeft(len,padding).Substring(0, len);
 		}
-		static string fix_lenRigth(string text, int len, char padding)
+		static string fix_lenRight(string text, int len, char padding)
 		{
 			return text.PadRight(len, padding).Substring(0, len);
 		}
