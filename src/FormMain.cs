@@ -169,8 +169,7 @@ namespace ParkApp_demo
 			try
 			{
 				fp.GMP3_Force = true;
-				byte[][] all_keys = fp.TGetKeys();
-				bank.SetKeys(all_keys);
+				bank.SetKeys(fp.TGetKeys());
 			}
 			catch (Tremol.FPException fiscExc)
 			{
@@ -466,23 +465,19 @@ namespace ParkApp_demo
 				
 				if (p_payment_type == 0)
 				{
-					Tremol.FP.TPayType type_pay = new Tremol.FP.TPayType() { Number = 0 };
-					fp.TPayment( type_pay, p_amount, false);
+					fp.TPayment(new Tremol.FP.TPayType() { Number = 0 }, p_amount, false);
 				}
 				else if (p_payment_type == 1)
 				{
-					Tremol.FP.TPayType type_pay = new Tremol.FP.TPayType() { Number = 1 };
-					fp.TPayment(type_pay, p_amount, false);
+					fp.TPayment(new Tremol.FP.TPayType() { Number = 1 }, p_amount, false);
 				}
 				else if (p_payment_type == 2)
 				{
-					Tremol.FP.TPayType type_pay = new Tremol.FP.TPayType() { Number = 2 };
-					fp.TPayment(type_pay, p_amount, false);
+					fp.TPayment(new Tremol.FP.TPayType() { Number = 2 }, p_amount, false);
 				}
 				else if (p_payment_type == 11)
 				{
-					Tremol.FP.TPayType type_pay = new Tremol.FP.TPayType() { Number = 11 };
-					fp.TPayment(type_pay, p_amount, false);
+					fp.TPayment(new Tremol.FP.TPayType() { Number = 11 }, p_amount, false);
 				}
 				return true;
 			}
@@ -524,8 +519,7 @@ namespace ParkApp_demo
 			this.timerBankReset();
 			try
 				{
-					Tremol.FP.Article article1 = new Tremol.FP.Article(p_prd_name, p_group, p_id, p_unit);
-					fp.TSellItem(article1, p_price, p_quantity);
+					fp.TSellItem(new Tremol.FP.Article(p_prd_name, p_group, p_id, p_unit), p_price, p_quantity);
 
 					if (p_discount > 0)
 					{
@@ -737,8 +731,7 @@ namespace ParkApp_demo
 			this.timerBankReset();
 			try
 			{
-				string resp = fp.SendCommandGetString("{0}", p_command);
-				return resp;
+				return fp.SendCommandGetString("{0}", p_command);
 			}
 			catch (Tremol.FPException fiscExc)
 			{
@@ -756,10 +749,7 @@ namespace ParkApp_demo
 			this.timerBankReset();
 			try{
 				Tremol.FP.LastDailyReportInfo info_r = fp.GetLastDailyReportInfo();
-				int p_Last_Receipt = info_r.NoLastDailyReceipt;
-				int p_Last_Z_Report = info_r.NoLastZRep;
-				string p_Last_ZReport_Date_Time = info_r.DateTimeLastFiscRec;
-				return (p_Last_Receipt + ";" + p_Last_Z_Report + ";" + p_Last_ZReport_Date_Time);
+				return (info_r.NoLastDailyReceipt + ";" + info_r.NoLastZRep + ";" + info_r.DateTimeLastFiscRec);
 			}
 			catch (Tremol.FPException fiscExc)
 			{
@@ -814,8 +804,7 @@ namespace ParkApp_demo
 			this.timerBankReset();
 			try
 			{
-				int p_dec_point = fp.GetDecimalPoint();
-				return p_dec_point;
+				return fp.GetDecimalPoint();
 			}
 			catch (Tremol.FPException fiscExc)
 			{
@@ -851,8 +840,7 @@ namespace ParkApp_demo
 			this.timerBankReset();
 			try
 			{
-				string p_mf_numb = fp.GetFactoryNumber();
-				return p_mf_numb;
+				return fp.GetFactoryNumber();
 			}
 			catch (Tremol.FPException fiscExc)
 			{
@@ -947,7 +935,7 @@ namespace ParkApp_demo
 		{
 			
 			if (p_amount != null && p_amount == 0) return false;
-			decimal sbt = (decimal)fp.TSubtotal(false, 0);
+			decimal sbt = fp.TSubtotal(false, 0);
 			if (sbt <= 0) return false;
 			if (p_amount != null && p_amount > sbt)
 			{
@@ -974,13 +962,11 @@ namespace ParkApp_demo
 			}
 			catch { }
 			decimal amount_to_pay = p_amount == null ? sbt : decimal.Parse(p_amount.Value.ToString("0.00"));
-			string dev_seri_numb = ser_num;
-			DateTime dt = DateTime.Now;
 			int ret = -1;
 
 			try
 			{
-				ret = bank.Pay(amount_to_pay, zrep_next, rnum_next, EJnum, dev_seri_numb, dt);
+				ret = bank.Pay(amount_to_pay, zrep_next, rnum_next, EJnum, ser_num, DateTime.Now);
 				bank.SaleRcpReq();
 			}
 			catch (Exception ex)
@@ -991,10 +977,9 @@ namespace ParkApp_demo
 			if (ret == 0)
 			{
 
-				Tremol.FP.TPayType type_pay = new Tremol.FP.TPayType() { Number = 1 };
 				try
 				{
-					fp.TPayment(type_pay, amount_to_pay, false);
+					fp.TPayment(new Tremol.FP.TPayType() { Number = 1 }, amount_to_pay, false);
 				}
 				catch (Tremol.FPException)
 				{
@@ -1102,7 +1087,6 @@ namespace ParkApp_demo
 	
 		public void PID_Print_BMP(string p_path)
 		{
-			this.timerBankReset();
 			this.timerBankReset();
 
 			try
